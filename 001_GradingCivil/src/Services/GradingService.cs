@@ -215,14 +215,14 @@ namespace Grading.Civil.Services
             }
         }
 
-        public static void Delete(Document doc, GradingSettings s, bool removeAll)
+        public static void Delete(Document doc, GradingSettings s, bool deleteSurface)
         {
             using (doc.LockDocument())
             {
                 using (var tr = doc.Database.TransactionManager.StartTransaction())
                 {
                     EraseGraphics(doc.Database, tr, s.Id);
-                    if (removeAll)
+                    if (deleteSurface)
                     {
                         var sv = Resolve(doc.Database, s.SurfaceHandle);
                         if (!sv.IsNull) tr.GetObject(sv, OpenMode.ForWrite).Erase();

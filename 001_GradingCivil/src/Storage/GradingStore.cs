@@ -7,6 +7,7 @@ using System.Xml.Serialization;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
 using Grading.Civil.Model;
+using Exception = System.Exception;
 
 namespace Grading.Civil.Storage
 {
@@ -163,13 +164,13 @@ namespace Grading.Civil.Storage
             catch (Exception) { return null; }
         }
 
-        static DBDictionary? GetDict(Database db, Transaction tr, bool create)
+        static DBDictionary? GetDict(Database db, Transaction tr, bool createIfMissing)
         {
             // Opened for read. It is upgraded only when the dictionary has to be created.
             var nod = (DBDictionary)tr.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForRead);
             if (nod.Contains(DictName))
                 return (DBDictionary)tr.GetObject(nod.GetAt(DictName), OpenMode.ForRead);
-            if (!create) return null;
+            if (!createIfMissing) return null;
             nod.UpgradeOpen();
             var dict = new DBDictionary();
             nod.SetAt(DictName, dict);

@@ -16,7 +16,7 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.GraphicsInterface;
 using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
-using PrilaRel.Shared.Licensing;
+using CivilKit.Shared.Licensing;
 using Grading.Civil.Model;
 using Grading.Civil.Services;
 using Obbeto.Civil.Infrastructure;

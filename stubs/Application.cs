@@ -139,13 +139,9 @@ public sealed class Document
 
     public DocumentLock LockDocument() => new DocumentLock();
 
-    // Host-driving readback (not in the real API): the strings sent by SendStringToExecute, for a host to run.
-    public List<string> SentStrings { get; } = new();
-
-    // Records the string (and echoes it when asked); nothing is executed here.
+    // Echoes the string when asked; nothing is executed here.
     public void SendStringToExecute(string command, bool activate, bool wrapUpInactiveDoc, bool echoCommand)
     {
-        SentStrings.Add(command);
         if (echoCommand) Console.Out.Write(command);
     }
 }

@@ -49,7 +49,6 @@ public class Transaction : IDisposable
     }
 
     public void Commit() => End(true);
-    public void Abort() => End(false);
     public void Dispose() { if (Active) End(false); }
 
     internal void Added(DBObject o)

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Resources;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Grading.Civil;
@@ -25,6 +26,16 @@ namespace Grading.Tests
         {
             var v = d.Read(line, o => ((Polyline3d)o).Cast<ObjectId>().First());
             d.Edit(v, o => ((PolylineVertex3d)o).Position += new Vector3d(0.01, 0, 0));
+        }
+
+        // MainPalette and ApplyTheme ask for /Grading.Civil;component/UI/…: the pages must be compiled under those names.
+        [Fact]
+        public void Palette_PageAndThemesAreCompiledWhereTheirUrisPoint()
+        {
+            var asm = typeof(GradingService).Assembly;
+            using var reader = new ResourceReader(asm.GetManifestResourceStream("Grading.Civil.g.resources"));
+            var names = reader.Cast<System.Collections.DictionaryEntry>().Select(e => (string)e.Key).ToList();
+            Assert.Subset(new HashSet<string>(names), new HashSet<string> { "ui/mainpalette.baml", "ui/themes/dark.baml", "ui/themes/light.baml" });
         }
 
         [Fact]

@@ -83,6 +83,14 @@ public class EngineTests {
                 prev = z;
             }
         }
+
+        // A site 4 m below the building with a 5 m wide arm to the east: the line at the end of the
+        // band breaks off at the arm, and no piece of it is closed back across the site.
+        var arm = Site(p: p);
+        arm.Boundary = new Line3 { Closed = true };
+        foreach (var (x, y) in new[] { (0.0, 0.0), (60.0, 0.0), (60.0, 15.0), (80.0, 15.0), (80.0, 20.0), (60.0, 20.0), (60.0, 40.0), (0.0, 40.0) })
+            arm.Boundary.Add(new Vec2(x, y), 96);
+        Assert.All(Run(arm).Breaklines, l => Assert.All(l.Skip(1).Zip(l, (b, a) => Vec2.Distance(a.XY, b.XY)), d => Assert.True(d <= 16)));
     }
 
     [Theory]

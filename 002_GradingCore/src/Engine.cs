@@ -847,6 +847,7 @@ internal sealed class Engine {
             var cur = new List<Vec3>();
             var q = _sIdx.NewQuery();
             Vec2? prev = null;
+            bool split = false;
             foreach (int r in run.Item1) {
                 var ray = _rays[r];
                 double c = offset(ray.I);
@@ -856,12 +857,13 @@ internal sealed class Engine {
                 if (prev != null && Vec2.Distance(prev.Value, pt.Value) > Math.Max(3, 2.5 * offset(ray.I) + 2 * _ds)) {
                     if (cur.Count >= 2) _res.Breaklines.Add(cur);
                     cur = new List<Vec3>();
+                    split = true;
                 }
                 cur.Add(new Vec3(pt.Value, z(ray.I)));
                 prev = pt;
             }
-            // Only whole-ring runs are closed, and only with more than two points.
-            if (run.Item2 && cur.Count > 2) cur.Add(cur[0]);
+            // Only whole-ring runs that were not split are closed, and only with more than two points.
+            if (run.Item2 && !split && cur.Count > 2) cur.Add(cur[0]);
             if (cur.Count >= 2) _res.Breaklines.Add(cur);
         }
     }

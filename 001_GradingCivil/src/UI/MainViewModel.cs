@@ -301,8 +301,9 @@ public sealed class MainViewModel : ObservableObject
         {
             GradingService.Save(doc, Current);
         }
-        catch (System.Exception)
+        catch (System.Exception e)
         {
+            SetStatus("Настройки не сохранены в чертеже: " + e.Message, true);
         }
     }
 

@@ -29,7 +29,6 @@ internal sealed class Engine {
     private double[] DB0, ZB0;
     private double[] HwS, HsS, WallW, Mr, W;  // per-sample
     private double[] Zend, Hsum;
-    private double[] ForbD;
     private bool[] Forb;
     private bool[] Narrow;
     private List<BoundaryRange> _forbidden;
@@ -57,7 +56,7 @@ internal sealed class Engine {
     }
     private Node[] _nodes;
 
-    private struct Eval1 {
+    private struct EvalResult {
         public byte Region;
         public double Z;
         public double VF;
@@ -145,12 +144,12 @@ internal sealed class Engine {
 
         if (_in.Buildings.Count == 0)
             throw new GradingException("Не выбрано ни одного здания (характерной линии по контуру).");
-        int bnd0 = 0;
+        int number = 0;
         foreach (var raw in _in.Buildings) {
-            bnd0++;
+            number++;
             var b = Copy(raw);
             // Unnamed buildings are numbered from 1 in input order for messages.
-            string nm = string.IsNullOrEmpty(b.Name) ? "№" + bnd0 : "«" + b.Name + "»";
+            string nm = string.IsNullOrEmpty(b.Name) ? "№" + number : "«" + b.Name + "»";
             b.Clean(1e-6);
             if (b.Count < 3) throw new GradingException($"Контур здания {nm} должен быть замкнутой линией не менее чем из трёх точек.");
             // Open outlines are accepted when their ends lie within 1 cm, and are then closed.
@@ -319,10 +318,9 @@ internal sealed class Engine {
         int n = S.Length;
         DB0 = new double[n]; ZB0 = new double[n];
         HwS = new double[n]; HsS = new double[n]; WallW = new double[n]; Mr = new double[n]; W = new double[n];
-        Zend = new double[n]; Hsum = new double[n]; Forb = new bool[n]; Narrow = new bool[n]; ForbD = new double[n];
+        Zend = new double[n]; Hsum = new double[n]; Forb = new bool[n]; Narrow = new bool[n];
         for (int i = 0; i < n; i++) {
             Forb[i] = IsForbidden(SArc[i]);
-            ForbD[i] = Forb[i] ? 1 : 0;
             Mr[i] = P.FillRatio;
             Zend[i] = SZ[i];
         }
@@ -429,11 +427,10 @@ internal sealed class Engine {
             // the rest of the difference is taken by the wall.
             if (A > 0.8 * dmax && Math.Abs(s) > 1e-6) {
                 Narrow[i] = true;
-                double den = Math.Abs(s);
                 double capSlope = Math.Max(0, 0.8 * dmax - P.WallThickness);
                 if (m * hs > capSlope) {
                     hs = Math.Min(hs, capSlope / m);
-                    hw = den - hs;
+                    hw = Math.Abs(s) - hs;
                     wallW = hw > 1e-6 ? P.WallThickness : 0;
                     A = wallW + m * hs;
                 }
@@ -455,13 +452,13 @@ internal sealed class Engine {
         if (!double.IsNaN(s)) return s;
         double ds = _sIdx.Blend(p, qs);
         double zT = _sIdx.Value(qs, SZ);
-        double fw = 0; _bIdx.Eval(p, qb, out _);
-        return Plan(qb, ds, zT, fw, out _, out _);
+        _bIdx.Eval(p, qb, out _);
+        return Plan(qb, ds, zT, fw: 0, out _, out _);
     }
 
     // Full elevation & classification at p
-    private Eval1 Eval(Vec2 p, SegmentIndex.Query qs, BuildingField.Query qb, bool checkInside) {
-        var r = new Eval1 { VF = double.NaN };
+    private EvalResult Eval(Vec2 p, SegmentIndex.Query qs, BuildingField.Query qb, bool checkInside) {
+        var r = new EvalResult { VF = double.NaN };
         if (checkInside) {
             // checkInside is false for points taken from the raster's own valley contours.
             if (!Geo.Inside(_bnd.P, p) || InBuilding(p)) return r;
@@ -469,8 +466,8 @@ internal sealed class Engine {
         double ds = _sIdx.Blend(p, qs);
         var near = Closest(qs);
         var seg = _sIdx[near.Seg];
-        var recl = seg.A + (seg.B - seg.A) * near.T;
-        r.GS = (p - recl).Normalized();
+        var closest = seg.A + (seg.B - seg.A) * near.T;
+        r.GS = (p - closest).Normalized();
 
         double zs = _sIdx.Value(qs, SZ);
         double hw = _sIdx.Value(qs, HwS), hs = _sIdx.Value(qs, HsS), wallW = _sIdx.Value(qs, WallW), mr = _sIdx.Value(qs, Mr), w = _sIdx.Value(qs, W);
@@ -486,8 +483,7 @@ internal sealed class Engine {
             return r;
         }
         r.Region = 2;
-        double fw = 0;
-        r.Z = Plan(qb, ds, zs, fw, out r.VF, out r.Rising);
+        r.Z = Plan(qb, ds, zs, fw: 0, out r.VF, out r.Rising);
         // A raster sample overrides the analytic height when present, but VF and Rising still come
         // from the analytic plan.
         var sam = PlanSample(p);
@@ -525,7 +521,7 @@ internal sealed class Engine {
     private double Plan(BuildingField.Query qb, double ds, double zT, double fw,
         out double vf, out bool rising, out double cap) {
         double sMin = P.SlopeMin, sMax = P.SlopeMax, drain = P.DrainOffset;
-        double wsum = 0, numB = 0, numS = 0, numF = 0;
+        double wsum = 0, numB = 0, numF = 0;
         double lo = double.MinValue, hi = double.MaxValue;
         vf = double.NaN; rising = false;
         for (int i = 0; i < qb.D.Length; i++) if (!double.IsNaN(qb.D[i])) {
@@ -579,16 +575,16 @@ internal sealed class Engine {
         // Otherwise the ground falls across the drain band, then runs straight to the terrain. a
         // is that line's slope if the band falls at exactly SlopeMin.
         double a = (zT - zb + sMin * drain) / (Lp - drain);
-        double skc = sMin;
+        double drainSlope = sMin;
         // When the continuation is nearly flat, the band is steepened by at most SlopeMax −
         // SlopeMin, concentrating the fall near the building. fadeIn grows from zero at a =
         // −SlopeMin.
         if (a < sMin && a > -sMin) {
             double add = Math.Min(sMax - sMin, (sMin - a) * (Lp - drain) / drain);
             double fadeIn = Math.Min(1, (a + sMin) / sMin);
-            skc = sMin + add * fadeIn;
+            drainSlope = sMin + add * fadeIn;
         }
-        double zj = zb - skc * drain;
+        double zj = zb - drainSlope * drain;
         double bSlope = (zT - zj) / (Lp - drain);
         if (clamp && bSlope > sMax) bSlope = sMax;
         // vf is the signed distance past the drain band where the surface turns upward, and its
@@ -596,7 +592,7 @@ internal sealed class Engine {
         // 100, zT 100.5, Lp 20, drain 3, SlopeMin 0.005 gives a ≈ 0.0303, a fall to 99.985, then a
         // rise of about 0.0303.
         if (bSlope > 0) vf = t - drain;
-        if (t <= drain) return zb - skc * t;
+        if (t <= drain) return zb - drainSlope * t;
         return zj + bSlope * (t - drain);
     }
 
@@ -665,11 +661,10 @@ internal sealed class Engine {
                 var idx0 = lv.idx; var q0 = lv.q;
                 idx0.Blend(p, q0);
                 double zT = idx0.Value(q0, SZ);
-                double fw0 = 0;
                 double d0 = _bIdx.Eval(p, q.Item2, out _);
-                double z = Plan(q.Item2, ds0, zT, fw0, out var vf, out bool rising, out var cap);
+                double z = Plan(q.Item2, ds0, zT, fw: 0, out var vf, out bool rising, out var cap);
                 _nodes[j * _nx + i] = new Node {
-                    Region = 2, Z = z, Zp = z, Fw = fw0,
+                    Region = 2, Z = z, Zp = z,
                     VF = vf, DB = d0, DS = ds0, Rising = rising, Hi = cap,
                     GB = (p - q.Item2.Nearest).Normalized(), GS = (p - (seg.A + (seg.B - seg.A) * h.T)).Normalized()
                 };
@@ -684,43 +679,43 @@ internal sealed class Engine {
     private void Regularize() {
         // The 0.99 factor keeps limited slopes just under SlopeMax.
         double s = P.SlopeMax * 0.99 * _r;
-        var back = new List<(int, int, double)>();
+        var offsets = new List<(int, int, double)>();
         // 16 directions and their opposites, up to 3 cells away, so limits spread along many
         // angles, not just the grid axes.
         foreach (var (di, dj) in new[] { (1, 0), (0, 1), (1, 1), (1, -1), (1, 2), (2, 1), (2, -1), (1, -2), (1, 3), (3, 1), (3, -1), (1, -3), (2, 3), (3, 2), (3, -2), (2, -3) }) {
             double L = Math.Sqrt(di * di + dj * dj) * s;
-            back.Add((di, dj, L));
-            back.Add((-di, -dj, L));
+            offsets.Add((di, dj, L));
+            offsets.Add((-di, -dj, L));
         }
-        // bf holds neighbours already visited in a forward row-major sweep, and fwd those visited
+        // bwd holds neighbours already visited in a forward row-major sweep, and fwd those visited
         // in the reverse sweep. Each sweep pair carries a limit across the whole grid, and the
         // pair runs twice.
-        var bf = back.Where(o => o.Item2 < 0 || (o.Item2 == 0 && o.Item1 < 0)).ToArray();
-        var fwd = back.Where(o => o.Item2 > 0 || (o.Item2 == 0 && o.Item1 > 0)).ToArray();
+        var bwd = offsets.Where(o => o.Item2 < 0 || (o.Item2 == 0 && o.Item1 < 0)).ToArray();
+        var fwd = offsets.Where(o => o.Item2 > 0 || (o.Item2 == 0 && o.Item1 > 0)).ToArray();
         // The raising pass must run first; the second limiter then lowers only nodes without a
         // cap.
         for (int pass = 0; pass < 2; pass++) {
             for (int j = 0; j < _ny; j++)
-                for (int i = 0; i < _nx; i++) GridLower(i, j, bf);
+                for (int i = 0; i < _nx; i++) GridRaise(i, j, bwd);
             for (int j = _ny - 1; j >= 0; j--)
-                for (int i = _nx - 1; i >= 0; i--) GridLower(i, j, fwd);
+                for (int i = _nx - 1; i >= 0; i--) GridRaise(i, j, fwd);
         }
         // Second limiter at the full maximum slope.
         double sl = P.SlopeMax * _r;
         // Same offsets, rescaled from the 0.99 ramp to the full SlopeMax ramp.
-        var backSl = back.Select(o => (o.Item1, o.Item2, o.Item3 / s * sl)).ToArray();
-        var bfSl = backSl.Where(o => o.Item2 < 0 || (o.Item2 == 0 && o.Item1 < 0)).ToArray();
-        var fwdSl = backSl.Where(o => o.Item2 > 0 || (o.Item2 == 0 && o.Item1 > 0)).ToArray();
+        var offsetsSl = offsets.Select(o => (o.Item1, o.Item2, o.Item3 / s * sl)).ToArray();
+        var bwdSl = offsetsSl.Where(o => o.Item2 < 0 || (o.Item2 == 0 && o.Item1 < 0)).ToArray();
+        var fwdSl = offsetsSl.Where(o => o.Item2 > 0 || (o.Item2 == 0 && o.Item1 > 0)).ToArray();
         for (int pass = 0; pass < 2; pass++) {
             for (int j = 0; j < _ny; j++)
-                for (int i = 0; i < _nx; i++) GridRank(i, j, bfSl);
+                for (int i = 0; i < _nx; i++) GridLower(i, j, bwdSl);
             for (int j = _ny - 1; j >= 0; j--)
-                for (int i = _nx - 1; i >= 0; i--) GridRank(i, j, fwdSl);
+                for (int i = _nx - 1; i >= 0; i--) GridLower(i, j, fwdSl);
         }
     }
 
     // node never above a neighbour by more than l (only nodes without a cap)
-    private void GridRank(int i, int j, (int di, int dj, double l)[] nb) {
+    private void GridLower(int i, int j, (int di, int dj, double l)[] nb) {
         ref var nd = ref _nodes[j * _nx + i];
         if (nd.Region == 0 || nd.Fw > 0.01 || nd.Hi < double.MaxValue) return;
         foreach (var o in nb) {
@@ -734,7 +729,7 @@ internal sealed class Engine {
     }
 
     // node never below a neighbour by more than l, raised at most to its cap
-    private void GridLower(int i, int j, (int di, int dj, double l)[] nb) {
+    private void GridRaise(int i, int j, (int di, int dj, double l)[] nb) {
         ref var nd = ref _nodes[j * _nx + i];
         if (nd.Region == 0 || nd.Fw > 0.01) return;
         foreach (var o in nb) {
@@ -940,7 +935,7 @@ internal sealed class Engine {
             if (!Geo.Inside(_bnd.P, p) || InBuilding(p)) return false;
             return _sIdx.Nearest(p, qs, out var h) && h.D >= c - (0.02 + 0.03 * c);
         }
-        foreach (bool fill in new[] { true, false }) { var hh = fill; foreach (var run in RayRuns(i => hh ? HwS[i] >= P.MinStructure : HwS[i] <= -P.MinStructure)) {
+        foreach (bool fill in new[] { true, false }) foreach (var run in RayRuns(i => fill ? HwS[i] >= P.MinStructure : HwS[i] <= -P.MinStructure)) {
             var w = new WallRun { Fill = fill, Closed = run.Item2, HMin = double.MaxValue };
             int prevI = -1;
             foreach (int ri in run.Item1) {
@@ -961,19 +956,18 @@ internal sealed class Engine {
             if (run.Item2) w.Outer.Add(w.Outer[0]);
             for (int i = 0; i + 1 < w.Outer.Count; i++) w.Length += Vec2.Distance(w.Outer[i], w.Outer[i + 1]);
             if (w.Outer.Count >= 2) _res.Walls.Add(w);
-        } }
+        }
         foreach (bool fill in new[] { true, false }) {
-            var hm = fill;
             // For fill the slope top is at its far end and its foot at the wall face; for cut it
             // is the other way round.
-            double Innerloc(int i) => fill ? WallW[i] + Mr[i] * Math.Abs(HsS[i]) : WallW[i];
-            double Outerloc(int i) => fill ? WallW[i] : WallW[i] + Mr[i] * Math.Abs(HsS[i]);
-            foreach (var run in RayRuns(i => hm ? HsS[i] >= P.MinStructure : HsS[i] <= -P.MinStructure)) {
+            double TopOffset(int i) => fill ? WallW[i] + Mr[i] * Math.Abs(HsS[i]) : WallW[i];
+            double FootOffset(int i) => fill ? WallW[i] : WallW[i] + Mr[i] * Math.Abs(HsS[i]);
+            foreach (var run in RayRuns(i => fill ? HsS[i] >= P.MinStructure : HsS[i] <= -P.MinStructure)) {
                 var sl = new SlopeRun { Fill = fill, Closed = run.Item2 };
                 var order = new List<int>();
                 foreach (int ri in run.Item1) {
                     var ray = _rays[ri];
-                    double ia = Innerloc(ray.I), ie = Outerloc(ray.I);
+                    double ia = TopOffset(ray.I), ie = FootOffset(ray.I);
                     var pt = RayPoint(ray, ia, qs);
                     var pe = RayPoint(ray, ie, qs);
                     if (pt != null) sl.Top.Add(pt.Value);
@@ -983,7 +977,7 @@ internal sealed class Engine {
                 }
                 if (run.Item2 && sl.Top.Count > 2) { sl.Top.Add(sl.Top[0]); sl.Bottom.Add(sl.Bottom[0]); }
                 // hatch strokes every HatchStep starting half a step in; full and half strokes alternate
-                double run_u = 0; double nu = P.HatchStep / 2; int sk = 0;
+                double runU = 0; double nu = P.HatchStep / 2; int sk = 0;
                 // A closed run adds the wrap-around segment from the last sample back to the
                 // first.
                 int seg = order.Count + (run.Item2 ? 1 : 0);
@@ -991,20 +985,20 @@ internal sealed class Engine {
                     int a = order[k], b = order[(k + 1) % order.Count];
                     double d = Vec2.Distance(S[a], S[b]);
                     sl.Length += d;
-                    while (nu <= run_u + d + 1e-9) {
-                        double u = d > 0 ? (nu - run_u) / d : 0;
+                    while (nu <= runU + d + 1e-9) {
+                        double u = d > 0 ? (nu - runU) / d : 0;
                         var basePt = S[a] + (S[b] - S[a]) * u;
                         var n = (SN[a] * (1 - u) + SN[b] * u).Normalized();
                         double sc = SScale[a] * (1 - u) + SScale[b] * u;
-                        double innerA = Innerloc(a) * (1 - u) + Innerloc(b) * u;
-                        double inner = innerA + (Outerloc(a) * (1 - u) + Outerloc(b) * u - innerA) * (sk % 2 == 0 ? 1 : 0.5);
+                        double innerA = TopOffset(a) * (1 - u) + TopOffset(b) * u;
+                        double inner = innerA + (FootOffset(a) * (1 - u) + FootOffset(b) * u - innerA) * (sk % 2 == 0 ? 1 : 0.5);
                         var p1 = basePt + n * (innerA * sc);
                         var p2 = basePt + n * (inner * sc);
                         if (StrokeInside(p1, innerA) && StrokeInside(p2, inner))
                             sl.Strokes.Add((p1, p2));
                         sk++; nu += P.HatchStep;
                     }
-                    run_u += d;
+                    runU += d;
                 }
                 if (sl.Top.Count >= 2) _res.Slopes.Add(sl);
             }
@@ -1042,7 +1036,7 @@ internal sealed class Engine {
             keep.Add(new Vec3(p, c.z));
         }
         // along every valley line, fill the gaps between gratings so they are at most GratingSpacing apart
-        var q = _sIdx.NewQuery(); var bqd = _bIdx.NewQuery();
+        var q = _sIdx.NewQuery(); var bq = _bIdx.NewQuery();
         foreach (var line in _res.Valleys) {
             var arc = new double[line.Count];
             for (int i = 1; i < line.Count; i++) arc[i] = arc[i - 1] + Vec2.Distance(line[i - 1].XY, line[i].XY);
@@ -1080,7 +1074,7 @@ internal sealed class Engine {
                     while (idx + 1 < line.Count - 1 && arc[idx + 1] < ak) idx++;
                     double u = arc[idx + 1] > arc[idx] ? (ak - arc[idx]) / (arc[idx + 1] - arc[idx]) : 0;
                     var p = line[idx].XY + (line[idx + 1].XY - line[idx].XY) * u;
-                    var e = Eval(p, q, bqd, true);
+                    var e = Eval(p, q, bq, true);
                     if (e.Region == 2) keep.Add(new Vec3(p, e.Z));
                 }
             }
@@ -1089,8 +1083,8 @@ internal sealed class Engine {
         foreach (var line in _res.Valleys) {
             // keep grows during the valley loops, so gratings added for one line count for the
             // next.
-            if (keep.Any(g => line.Any(hig => Vec2.Distance(hig.XY, g.XY) < Math.Max(3 * _r, 3)))) continue;
-            var best = line.OrderBy(hig => hig.Z).First();
+            if (keep.Any(g => line.Any(v => Vec2.Distance(v.XY, g.XY) < Math.Max(3 * _r, 3)))) continue;
+            var best = line.OrderBy(v => v.Z).First();
             keep.Add(best);
         }
         _res.Gratings.AddRange(keep);
@@ -1104,17 +1098,17 @@ internal sealed class Engine {
         double sMin = P.SlopeMin, sMax = P.SlopeMax;
 
         double[] cellSlope = new double[(_nx - 1) * (_ny - 1)];
-        double maxSlopePlan = 0, minSlopePlan = double.MaxValue, maxSlopeBuild = 0;
+        double maxSlopePlan = 0, minSlopePlan = double.MaxValue;
         byte[] prob = new byte[(_nx - 1) * (_ny - 1)]; // 0 ok, 1 steep, 2 flat, 3 water towards a building, 4 steep in a tie-in zone
         for (int j = 0; j < _ny - 1; j++)
             for (int i = 0; i < _nx - 1; i++) {
                 var A = _nodes[j * _nx + i]; var B = _nodes[j * _nx + i + 1];
                 var C = _nodes[(j + 1) * _nx + i]; var D = _nodes[(j + 1) * _nx + i + 1];
                 if (A.Region != 2 || B.Region != 2 || C.Region != 2 || D.Region != 2) continue;
-                bool isOverwall = false;
+                bool nearValley = false;
                 foreach (var nd in new[] { A, B, C, D })
-                    if (!double.IsNaN(nd.VF) && Math.Abs(nd.VF) < 1.5 * _r) isOverwall = true;
-                if (isOverwall) continue;
+                    if (!double.IsNaN(nd.VF) && Math.Abs(nd.VF) < 1.5 * _r) nearValley = true;
+                if (nearValley) continue;
                 // Cells within one cell of the band edge are skipped as well.
                 if (Math.Min(Math.Min(A.DS - A.W, B.DS - B.W), Math.Min(C.DS - C.W, D.DS - D.W)) < _r) continue;
                 double dzdx = (B.Z + D.Z - (A.Z + C.Z)) / (2 * _r), dzdy = (C.Z + D.Z - (A.Z + B.Z)) / (2 * _r);
@@ -1125,27 +1119,24 @@ internal sealed class Engine {
                 bool dirOk = Vec2.Dot(A.GB, D.GB) >= 0.8 && Vec2.Dot(B.GB, C.GB) >= 0.8
                     && Vec2.Dot(A.GS, D.GS) >= 0.8 && Vec2.Dot(B.GS, C.GS) >= 0.8;
                 int ci = j * (_nx - 1) + i; cellSlope[ci] = mag;
-                bool basinEnter = Math.Min(Math.Min(A.DB, B.DB), Math.Min(C.DB, D.DB)) < P.DrainOffset;
+                bool inDrainZone = Math.Min(Math.Min(A.DB, B.DB), Math.Min(C.DB, D.DB)) < P.DrainOffset;
                 bool structCell = A.Fw > 0 || B.Fw > 0 || C.Fw > 0 || D.Fw > 0;
                 // The maximum slope ignores drain zones and tie-in cells, and drain-zone cells are
                 // never flagged steep.
-                if (!basinEnter && !structCell) maxSlopePlan = Math.Max(maxSlopePlan, mag);
+                if (!inDrainZone && !structCell) maxSlopePlan = Math.Max(maxSlopePlan, mag);
                 if (dirOk) minSlopePlan = Math.Min(minSlopePlan, mag);
-                // cells within the drain offset of a building are tracked separately
-                bool basinB2 = Math.Min(Math.Min(A.DB, B.DB), Math.Min(C.DB, D.DB)) < P.DrainOffset;
-                if (basinB2 && maxSlopeBuild < mag) maxSlopeBuild = mag;
                 // Tolerance of 3 % plus 0.5 ‰ above SlopeMax.
-                if (!basinB2 && mag > sMax * 1.03 + 5e-4) prob[ci] = structCell ? (byte)4 : (byte)1;
+                if (!inDrainZone && mag > sMax * 1.03 + 5e-4) prob[ci] = structCell ? (byte)4 : (byte)1;
                 else if (dirOk) {
                     // next to a building the surface rises away from it: water runs to the building
                     var dir = A.GB + B.GB + C.GB + D.GB; var away = dir.Normalized();
                     double mind = Math.Min(Math.Min(A.DB, B.DB), Math.Min(C.DB, D.DB));
                     // All four building directions agree within about 11°, the cell lies close to
                     // the building, and the ground rises away from it by more than 0.5 ‰.
-                    bool spiral = Vec2.Dot(A.GB, B.GB) >= 0.98 && Vec2.Dot(A.GB, C.GB) >= 0.98
+                    bool towardBuilding = Vec2.Dot(A.GB, B.GB) >= 0.98 && Vec2.Dot(A.GB, C.GB) >= 0.98
                         && Vec2.Dot(A.GB, D.GB) >= 0.98 && mind < Math.Max(2 * _r, 1)
                         && dzdx * away.X + dzdy * away.Y > 5e-4;
-                    if (spiral) prob[ci] = 3;
+                    if (towardBuilding) prob[ci] = 3;
                     else if (mag < sMin * 0.97 - 1e-4) prob[ci] = 2;
                 }
             }
@@ -1173,34 +1164,34 @@ internal sealed class Engine {
             }
             // A region needs 3 cells, or 2 for bad direction; it is 8-connected and one kind only.
             if (cells.Count < (kind == 3 ? 2 : 3)) continue;
-            var prob0 = new Problem {
+            var problem = new Problem {
                 Kind = kind switch { 4 => ProblemKind.Forbidden, 2 => ProblemKind.TooFlat, 1 => ProblemKind.TooSteep, _ => ProblemKind.BadDirection }
             };
-            // maxZ and minZ hold cell slopes, not heights, and are printed ×1000 as ‰.
-            double jx = 0, jy = 0, maxZ = 0, minZ = double.MaxValue;
+            // Cell slopes, printed ×1000 as ‰.
+            double jx = 0, jy = 0, maxSlope = 0, minSlope = double.MaxValue;
             foreach (int c in cells) {
                 int ci = c % cols, cj = c / cols;
                 jx += _x0 + (ci + 0.5) * _r; jy += _y0 + (cj + 0.5) * _r;
-                maxZ = Math.Max(maxZ, cellSlope[c]); minZ = Math.Min(minZ, cellSlope[c]);
+                maxSlope = Math.Max(maxSlope, cellSlope[c]); minSlope = Math.Min(minSlope, cellSlope[c]);
             }
-            prob0.At = new Vec2(jx / cells.Count, jy / cells.Count);
+            problem.At = new Vec2(jx / cells.Count, jy / cells.Count);
             foreach (var grp in cells.GroupBy(k => k / cols)) {
                 var xs = grp.Select(k => k % cols).OrderBy(x => x).ToList();
                 int a = xs[0], b = xs[0];
                 // The int.MaxValue sentinel flushes each row's last run into a rectangle.
                 foreach (int x in xs.Skip(1).Concat(new[] { int.MaxValue })) {
                     if (x == b + 1) { b = x; continue; }
-                    prob0.Cells.Add((new Vec2(_x0 + a * _r, _y0 + grp.Key * _r), new Vec2(_x0 + (b + 1) * _r, _y0 + (grp.Key + 1) * _r)));
+                    problem.Cells.Add((new Vec2(_x0 + a * _r, _y0 + grp.Key * _r), new Vec2(_x0 + (b + 1) * _r, _y0 + (grp.Key + 1) * _r)));
                     a = b = x;
                 }
             }
-            prob0.Message = prob0.Kind switch {
-                ProblemKind.TooSteep => $"Уклон до {maxZ * 1000:0.#} ‰ — больше максимального",
-                ProblemKind.TooFlat => $"Уклон {minZ * 1000:0.#} ‰ — меньше минимального",
-                ProblemKind.Forbidden => $"Участок без откосов: сопряжение с отметками границы, уклон до {maxZ * 1000:0.#} ‰",
+            problem.Message = problem.Kind switch {
+                ProblemKind.TooSteep => $"Уклон до {maxSlope * 1000:0.#} ‰ — больше максимального",
+                ProblemKind.TooFlat => $"Уклон {minSlope * 1000:0.#} ‰ — меньше минимального",
+                ProblemKind.Forbidden => $"Участок без откосов: сопряжение с отметками границы, уклон до {maxSlope * 1000:0.#} ‰",
                 _ => "Поверхность у здания не понижается от него — вода пойдёт к зданию",
             };
-            _res.Problems.Add(prob0);
+            _res.Problems.Add(problem);
         }
 
         foreach (var nr in RayRuns(i => Narrow[i])) {

@@ -50,7 +50,7 @@ namespace Grading.Civil
                 {
                     // Command must match the PPU CommandMethod name.
                     Id = "CIVILKIT_PPU", Text = "Проектная поверхность",
-                    Command = "PPU", ToolTipTitle = "Проектная поверхность участка",
+                    Command = "PPU", ToolTipTitle = GradingService.Title,
                     ToolTip = "Проектная поверхность между зданиями и границей участка: уклоны в заданных пределах, водоотвод от зданий, откосы и подпорные стенки по границе.",
                     ToolTipExpanded = "Выберите характерные линии зданий (проектные отметки) и границы участка (отметки участка). Откосы — с бергштрихами в блоках, стенки — с ведомостью, дождеприёмные решётки в низких точках. При изменении линий поверхность перестраивается сама.",
                     Image16 = Icon(16), Image32 = Icon(32), Large = true
@@ -126,7 +126,7 @@ namespace Grading.Civil
                     // Raised only after a successful build.
                     AutoRebuild.RaiseRebuilt(s);
                 }
-                catch (Grading.Civil.Services.UserException ex)
+                catch (UserException ex)
                 {
                     // Only UserException is reported and skipped; any other exception ends the
                     // whole loop.

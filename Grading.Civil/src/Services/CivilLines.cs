@@ -86,7 +86,7 @@ namespace Grading.Civil.Services
                     pts.RemoveAt(pts.Count - 1);
                     closed = true;
                 }
-                else if (pts.Count > 2 && new Point2d(pts[0].X, pts[0].Y).GetDistanceTo(
+                else if (new Point2d(pts[0].X, pts[0].Y).GetDistanceTo(
                              new Point2d(pts[pts.Count - 1].X, pts[pts.Count - 1].Y)) < 1e-4)
                 {
                     pts.RemoveAt(pts.Count - 1);

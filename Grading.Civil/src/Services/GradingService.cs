@@ -21,7 +21,7 @@ namespace Grading.Civil.Services
         /// <summary>
         /// Labels and tables use ru-RU formatting, so 1.5 with "0.00" becomes "1,50".
         /// </summary>
-        static readonly System.Globalization.CultureInfo Ru = System.Globalization.CultureInfo.GetCultureInfo("ru-RU");
+        static readonly CultureInfo Ru = CultureInfo.GetCultureInfo("ru-RU");
 
         public const string Product = "grading";
         /// <summary>
@@ -208,7 +208,7 @@ namespace Grading.Civil.Services
                 // already drawing coordinates, and never applies the origin. New handles are
                 // appended to the loaded list. Handles of the strips erased above stay in it but
                 // resolve to Null.
-                new Drawer(db, t, s, Vector3d.XAxis * 0, result).DrawForbidden();
+                new Drawer(db, t, s, new Vector3d(), result).DrawForbidden();
                 GradingStore.SaveHandles(db, t, s.Id, result);
                 GradingStore.Save(db, t, s);
                 t.Commit();
@@ -668,7 +668,7 @@ namespace Grading.Civil.Services
                         Add(hatch, layer, "problem");
                         hatch.SetHatchPattern(HatchPatternType.PreDefined, "SOLID");
                         // Alpha is 114 of 255.
-                        hatch.Transparency = new Autodesk.AutoCAD.Colors.Transparency((byte)114);
+                        hatch.Transparency = new Autodesk.AutoCAD.Colors.Transparency(114);
                         foreach (var (a, b) in pr.Cells)
                         {
                             var loop = new Point2dCollection

@@ -64,10 +64,9 @@ namespace Grading.Civil.Storage
             // Id is overwritten.
             var dict = GetDict(db, tr, createIfMissing: true);
 
-            string xml;
             var sb = new StringBuilder();
             using (var sw = new StringWriter(sb)) Serializer.Serialize(sw, s);
-            xml = sb.ToString();
+            var xml = sb.ToString();
 
             var rb = new ResultBuffer();
             for (int i = 0; i < xml.Length; i += Chunk)
@@ -145,7 +144,7 @@ namespace Grading.Civil.Storage
                 var a = rb.AsArray();
                 // Layout is [0] application name, [1] surface Id, [2] role. Fewer than three
                 // values counts as untagged.
-                return a.Length > 2 ? (((string)a[1].Value, ((string)a[2].Value))) : (ValueTuple<string, string>?)null;
+                return a.Length > 2 ? ((string)a[1].Value, (string)a[2].Value) : null;
             }
         }
 

@@ -379,7 +379,7 @@ public sealed class MainViewModel : ObservableObject
         // The setup is captured before Run because Current is reassigned inside the action.
         var current = Current!;
         var answer = MessageBox.Show("Удалить площадку «" + current.Name + "» вместе с её поверхностью и графикой?",
-            "Проектная поверхность участка",
+            GradingService.Title,
             MessageBoxButton.YesNo, MessageBoxImage.Question);
         if (answer != MessageBoxResult.Yes) return;
         Run("Удаление...", doc =>
@@ -409,7 +409,7 @@ public sealed class MainViewModel : ObservableObject
             var ed = doc.Editor;
             var filter = new SelectionFilter(new[]
             {
-                new TypedValue((int)DxfCode.Start, "AECC_FEATURE_LINE,POLYLINE,LWPOLYLINE"),
+                new TypedValue((int)DxfCode.Start, CivilLines.DxfFilter),
             });
             var res = ed.GetSelection(new PromptSelectionOptions
             {
@@ -555,8 +555,8 @@ public sealed class MainViewModel : ObservableObject
                 S0 = Math.Round(a, 3),
                 S1 = Math.Round(b, 3),
             });
-                GradingService.RedrawForbidden(doc, s);
-                SetStatus("Участок без откосов и стенок добавлен" + (s.Result != null ? " — перестройте поверхность" : ""));
+            GradingService.RedrawForbidden(doc, s);
+            SetStatus("Участок без откосов и стенок добавлен" + (s.Result != null ? " — перестройте поверхность" : ""));
         });
     }
 
@@ -607,13 +607,13 @@ public sealed class MainViewModel : ObservableObject
         var s = Current!;
         Run("Укажите точку вставки ведомости...", doc =>
         {
-            var opts = doc.Editor.GetPoint("\nТочка вставки ведомости подпорных стенок: ");
-            if (opts.Status != PromptStatus.OK) { SetStatus("Отменено"); return; }
+            var res = doc.Editor.GetPoint("\nТочка вставки ведомости подпорных стенок: ");
+            if (res.Status != PromptStatus.OK) { SetStatus("Отменено"); return; }
             // ведомость без построения пуста — сначала строим, потом вставляем
             if (!GradingService.Last.ContainsKey(s.Id))
                 GradingService.Build(doc, s);
             // The insertion point is moved from the user coordinate system to world coordinates.
-            var p = opts.Value.TransformBy(doc.Editor.CurrentUserCoordinateSystem);
+            var p = res.Value.TransformBy(doc.Editor.CurrentUserCoordinateSystem);
             GradingService.InsertWallTable(doc, s, p);
             SetStatus("Ведомость вставлена — обновляется при перестроении");
         });
@@ -638,8 +638,7 @@ public sealed class MainViewModel : ObservableObject
                 // в координатах вида
                 var viewMatrix = Matrix3d.Rotation(-view.ViewTwist, view.ViewDirection, view.Target)
                                  * Matrix3d.Displacement(view.Target - Point3d.Origin)
-                                 * Matrix3d.PlaneToWorld(view.ViewDirection)
-                                 ;
+                                 * Matrix3d.PlaneToWorld(view.ViewDirection);
                 var toView = viewMatrix.Inverse();
                 var inView = at.TransformBy(toView);
                 view.CenterPoint = new Point2d(inView.X, inView.Y);
